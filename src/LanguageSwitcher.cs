@@ -159,6 +159,7 @@ public class ConfigurationData
     public string if_installed;
     public string scan_again;
     public string recheck;
+    public string checking;
     public string recommended_configuration;
     public string minimum_configuration;
 }
@@ -456,21 +457,20 @@ public class LanguageSwitcher : MonoBehaviour
         // 选择一个不同的索引（循环切换）
         if (tempIndex == 0 && languageDropdown.options.Count > 1)
         {
-            // value is assigned directly here, so each assignment can fire onValueChanged and
-            // reach OnLanguageChanged; the _isChangingLanguage guard only blocks that when this
-            // refresh runs inside a user switch.
-            languageDropdown.value = 1;
+            // The value is set without notification, so the refresh never reaches
+            // OnLanguageChanged and loads no other language.
+            languageDropdown.SetValueWithoutNotify(1);
             // Assigning a different index and then the original one forces the dropdown to redraw
             // its caption; with one option only the else branch runs, and with zero options
             // nothing is reassigned.
-            languageDropdown.value = tempIndex;
+            languageDropdown.SetValueWithoutNotify(tempIndex);
         }
         else if (languageDropdown.options.Count > 0)
         {
             // With tempIndex 2, the value goes 2 -> 0 -> 2; with tempIndex 0 and a single option
             // it goes 0 -> 0, which may not redraw, so the caption is set by hand below.
-            languageDropdown.value = 0;
-            languageDropdown.value = tempIndex;
+            languageDropdown.SetValueWithoutNotify(0);
+            languageDropdown.SetValueWithoutNotify(tempIndex);
         }
         
         // 确保显示文本是当前语言

@@ -525,6 +525,7 @@ public class LocalizationSystem : MonoBehaviour
                     if_installed = "若已安装",
                     scan_again = "请点击重新监测再次扫描",
                     recheck = "重新检测",
+                    checking = "检测中...",
                     recommended_configuration = "推荐配置",
                     minimum_configuration = "最低配置"
                 }
@@ -716,6 +717,7 @@ public class LocalizationSystem : MonoBehaviour
             case "ui.Configuration.if_installed": return "若已安装";
             case "ui.Configuration.scan_again": return "请点击重新监测再次扫描";
             case "ui.Configuration.recheck": return "重新检测";
+            case "ui.Configuration.checking": return "检测中...";
             case "ui.Configuration.recommended_configuration": return "推荐配置";
             case "ui.Configuration.minimum_configuration": return "最低配置";
 

@@ -5,6 +5,7 @@ using System.Threading;
 using UnityEngine;
 using System.IO;
 using System.Collections;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Launches the bundled opentrack.exe, starts tracking with F9 and shuts the process down on quit.

@@ -867,7 +867,7 @@ public class UIManager : MonoBehaviour
         // 如果Steam未安装，显示错误提示框
         if (!isSteamInstalled)
         {
-            ShowSteamErrorMessage("ui.message.steam_not_installed_title", "ui.message.steam_not_installed");
+            ShowSteamErrorMessage("ui.message.steam_and_steamVR_not_installed_title", "ui.message.steam_and_steamVR_not_installed");
         }
         // 如果SteamVR未安装，显示错误提示框
         else if (!isSteamVRInstalled)
