@@ -34,6 +34,7 @@ public static class Scenes
                 Root("RecommendedConfiguration", typeof(RecommendedConfiguration)),
                 Root("LanguageSwitcher", typeof(LanguageSwitcher)),
                 Root("Title", typeof(Text), typeof(LocalizedText)),
+                Root("HidCommandSender", typeof(HidCommandSender)),
             };
             roots[5].transform.Find("StepObject").gameObject.AddComponent<GuideContainer>();
             var title = roots[9].GetComponent<LocalizedText>();

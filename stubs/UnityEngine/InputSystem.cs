@@ -134,12 +134,12 @@ namespace UnityEngine.InputSystem
                 foreach (var p in System.Text.Json.JsonDocument.Parse(description.capabilities).RootElement.EnumerateObject())
                     capabilities[p.Name] = p.Value.ToString();
             var layout = layouts.FirstOrDefault(l => l.matcher.HasValue && l.matcher.Value.Matches(description, capabilities));
-            if (layout.type == null) throw new ArgumentException($"Cannot find layout matching device description '{description.product}'");
-            var device = (InputDevice)Activator.CreateInstance(layout.type, true);
+            // A HID device that no registered layout matches is added as a plain device.
+            var device = layout.type == null ? new InputDevice() : (InputDevice)Activator.CreateInstance(layout.type, true);
             device.name = description.product;
             device.description = description;
             device.deviceId = _nextId++;
-            var stateType = layout.type.GetCustomAttribute<InputControlLayoutAttribute>()?.stateType;
+            var stateType = layout.type?.GetCustomAttribute<InputControlLayoutAttribute>()?.stateType;
             if (stateType != null)
             {
                 device.state = new byte[Marshal.SizeOf(stateType)];

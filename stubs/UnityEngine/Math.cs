@@ -115,7 +115,7 @@ namespace UnityEngine
                 {
                     double d = r * 180.0 / Math.PI % 360.0;
                     if (d < 0) d += 360.0;
-                    return d >= 359.99995 ? 0f : (float)d;
+                    return d >= 359.99995 ? 0f : (float)(d + 0.0);
                 }
                 return new Vector3(Deg(pitch), Deg(yaw), Deg(roll));
             }
