@@ -16,7 +16,6 @@ public static class Program
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--scene") scene = args[i + 1];
 
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         var lines = new BlockingCollection<string>();
         new Thread(() =>
         {

@@ -49,9 +49,13 @@ namespace UnityEngine
 
         public static void RegisterScene(string name, Action build) => scenes[name] = build;
 
-        /// <summary>Runs the scripts' [RuntimeInitializeOnLoadMethod]s around the first scene's load.</summary>
+        /// <summary>
+        /// Registers the code-page encodings (GB2312 …, as Unity's runtime has them), then runs the
+        /// scripts' [RuntimeInitializeOnLoadMethod]s around the first scene's load.
+        /// </summary>
         public static void Boot(Assembly scripts, string firstScene)
         {
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             var initializers = scripts.GetTypes()
                 .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 .Select(m => (m, a: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
