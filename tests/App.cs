@@ -10,6 +10,20 @@ public sealed class App : IDisposable
     public string Home { get; } = Directory.CreateTempSubdirectory("companion-test-").FullName;
     public string DataDir => Path.Combine(Home, ".config", "unity3d", "DefaultCompany", "GlassesCompanion");
     public static string ProgramDir => AppContext.BaseDirectory;
+    private string program = ProgramDir;
+
+    /// <summary>From now on runs a copy of the program made in Home, whose files the test may change; returns its folder.</summary>
+    public string CopyProgram()
+    {
+        program = Path.Combine(Home, "program");
+        foreach (var file in Directory.GetFiles(ProgramDir, "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(program, Path.GetRelativePath(ProgramDir, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(file, to);
+        }
+        return program;
+    }
 
     public Result Run(string commands, string scene = null, int timeoutSeconds = 120)
     {
@@ -18,7 +32,7 @@ public sealed class App : IDisposable
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             WorkingDirectory = Home,
         };
-        psi.ArgumentList.Add(Path.Combine(ProgramDir, "example.dll"));
+        psi.ArgumentList.Add(Path.Combine(program, "example.dll"));
         if (scene != null) { psi.ArgumentList.Add("--scene"); psi.ArgumentList.Add(scene); }
         psi.Environment["HOME"] = Home;
         psi.Environment.Remove("XDG_CONFIG_HOME");
