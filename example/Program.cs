@@ -28,7 +28,9 @@ public static class Program
         Player.Boot(typeof(GameStart).Assembly, scene);
         var clock = Stopwatch.StartNew();
         long frames = 0;
-        float waitUntil = 0f;
+        // The first command is taken once the first scene has run 0.3 s: a user acts only after the
+        // window is up, and the scripts' startup (a language load, coroutines) has taken its time.
+        float waitUntil = 0.3f;
         while (!Player.HasQuit)
         {
             Player.Frame();
