@@ -1792,7 +1792,8 @@ public class SteamVRConfigManager : MonoBehaviour
             {
                 PlayerPrefs.SetString("SteamInstallPath", path);
                 Log($"手动设置Steam路径: {path}");
-                RescanSteamPaths();
+                ScanAndSetSteamPaths();
+                CheckInstallationStatus();
             }
             else
             {
