@@ -11,14 +11,14 @@ public sealed class App : IDisposable
     public string DataDir => Path.Combine(Home, ".config", "unity3d", "DefaultCompany", "GlassesCompanion");
     public static string ProgramDir => AppContext.BaseDirectory;
 
-    public Result Run(string commands, string scene = null, int timeoutSeconds = 120)
+    public Result Run(string commands, string scene = null, int timeoutSeconds = 120, string programDir = null)
     {
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             WorkingDirectory = Home,
         };
-        psi.ArgumentList.Add(Path.Combine(ProgramDir, "example.dll"));
+        psi.ArgumentList.Add(Path.Combine(programDir ?? ProgramDir, "example.dll"));
         if (scene != null) { psi.ArgumentList.Add("--scene"); psi.ArgumentList.Add(scene); }
         psi.Environment["HOME"] = Home;
         psi.Environment.Remove("XDG_CONFIG_HOME");
