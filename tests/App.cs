@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.RegularExpressions;
 
 /// <summary>
@@ -27,31 +28,71 @@ public sealed class App : IDisposable
 
     public Result Run(string commands, string scene = null, int timeoutSeconds = 120)
     {
-        var psi = new ProcessStartInfo("dotnet")
-        {
-            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-            WorkingDirectory = Home,
-        };
-        psi.ArgumentList.Add(Path.Combine(program, "example.dll"));
-        if (scene != null) { psi.ArgumentList.Add("--scene"); psi.ArgumentList.Add(scene); }
-        psi.Environment["HOME"] = Home;
-        psi.Environment.Remove("XDG_CONFIG_HOME");
-        using var process = Process.Start(psi);
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(commands.Replace("\r", "").Trim() + "\n");
-        process.StandardInput.Close();
-        if (!process.WaitForExit(timeoutSeconds * 1000))
-        {
-            process.Kill(true);
-            throw new TimeoutException($"the start did not quit within {timeoutSeconds}s:\n{stdout.Result}");
-        }
-        return new Result(stdout.Result + stderr.Result, process.ExitCode);
+        using var live = new Live(this, scene, program);
+        live.Send(commands, waitForShows: false);
+        return live.Quit(timeoutSeconds);
     }
 
     public void Dispose()
     {
         try { Directory.Delete(Home, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>The start kept running, so a test can change the disk between commands.</summary>
+sealed class Live : IDisposable
+{
+    private readonly Process process;
+    private readonly StringBuilder output = new();
+    private int shows;
+
+    public Live(App app, string scene, string program = null)
+    {
+        var psi = new ProcessStartInfo("dotnet")
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = app.Home,
+        };
+        psi.ArgumentList.Add(Path.Combine(program ?? App.ProgramDir, "example.dll"));
+        if (scene != null) { psi.ArgumentList.Add("--scene"); psi.ArgumentList.Add(scene); }
+        psi.Environment["HOME"] = app.Home;
+        psi.Environment.Remove("XDG_CONFIG_HOME");
+        process = Process.Start(psi);
+        DataReceivedEventHandler add = (_, e) => { if (e.Data != null) lock (output) output.Append(e.Data).Append('\n'); };
+        process.OutputDataReceived += add;
+        process.ErrorDataReceived += add;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    private string Output { get { lock (output) return output.ToString(); } }
+
+    /// <summary>Sends the commands and returns once all their show lines are printed.</summary>
+    public void Send(string commands, bool waitForShows = true)
+    {
+        process.StandardInput.Write(commands.Replace("\r", "").Trim() + "\n");
+        process.StandardInput.Flush();
+        if (!waitForShows) return;
+        shows += commands.Split('\n').Count(l => l.StartsWith("show "));
+        var clock = Stopwatch.StartNew();
+        while (Output.Split('\n').Count(l => l.StartsWith("show ")) < shows)
+        {
+            if (clock.Elapsed.TotalSeconds > 60) throw new TimeoutException(Output);
+            Thread.Sleep(20);
+        }
+    }
+
+    public Result Quit(int timeoutSeconds = 60)
+    {
+        process.StandardInput.Close();
+        if (!process.WaitForExit(timeoutSeconds * 1000)) throw new TimeoutException($"the start did not quit within {timeoutSeconds}s:\n{Output}");
+        process.WaitForExit();
+        return new Result(Output, process.ExitCode);
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill(true);
+        process.Dispose();
     }
 }
 
