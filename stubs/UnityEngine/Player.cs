@@ -162,9 +162,6 @@ namespace UnityEngine
                 case Coroutine other:
                     c.waitingFor = () => other.done;
                     break;
-                case CustomYieldInstruction custom:
-                    c.waitingFor = () => !custom.keepWaiting;
-                    break;
                 case IEnumerator nested:
                     var inner = c.owner.StartCoroutine(nested);
                     c.waitingFor = () => inner.done;

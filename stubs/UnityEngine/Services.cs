@@ -95,14 +95,10 @@ namespace UnityEngine
         }
         public static void SetString(string key, string value) => Set(key, value);
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetFloat(string key, float value) => Set(key, value);
         public static string GetString(string key, string defaultValue = "") =>
             Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : defaultValue;
         public static int GetInt(string key, int defaultValue = 0) =>
             Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int i) ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) =>
-            Values.TryGetValue(key, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetSingle() : defaultValue;
-        public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) { lock (typeof(PlayerPrefs)) { Values.Remove(key); Save(); } }
         public static void Save()
         {
@@ -118,7 +114,6 @@ namespace UnityEngine
                 : "";
         public static string processorType => CpuInfo("model name");
         public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => (int)float.Parse(CpuInfo("cpu MHz") is var f && f != "" ? f : "0", System.Globalization.CultureInfo.InvariantCulture);
         /// <summary>MB, from /proc/meminfo.</summary>
         public static int systemMemorySize
         {

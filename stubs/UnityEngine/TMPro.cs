@@ -41,7 +41,6 @@ namespace TMPro
                 onValueChanged.Invoke(value);
             }
         }
-        public void SetTextWithoutNotify(string value) { _text = value ?? ""; if (textComponent) textComponent.text = _text; }
     }
 
     public class TMP_Dropdown : Selectable

@@ -39,7 +39,6 @@ namespace UnityEngine.EventSystems
 {
     public class UIBehaviour : MonoBehaviour { }
     public class BaseEventData { }
-    public class PointerEventData : BaseEventData { }
     public enum EventTriggerType { PointerEnter = 0, PointerExit = 1, PointerDown = 2, PointerUp = 3, PointerClick = 4 }
 
     public class EventTrigger : MonoBehaviour
@@ -68,7 +67,6 @@ namespace UnityEngine
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap;
         public RectOffset padding = new RectOffset();
         public GUIStyleState normal = new GUIStyleState();
         public GUIStyle() { }
@@ -115,10 +113,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
         public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetLayoutDirty() { }
     }
     public class MaskableGraphic : Graphic { }
 
@@ -156,7 +151,6 @@ namespace UnityEngine.UI
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
         public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public virtual bool IsInteractable() => interactable && isActiveAndEnabled;
     }
 
     public class Button : Selectable
@@ -176,7 +170,6 @@ namespace UnityEngine.UI
             get => _isOn;
             set { if (_isOn == value) return; _isOn = value; onValueChanged.Invoke(value); }
         }
-        public void SetIsOnWithoutNotify(bool value) => _isOn = value;
     }
 
     public class InputField : Selectable
