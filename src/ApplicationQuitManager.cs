@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -20,11 +21,9 @@ public class ApplicationQuitManager : MonoBehaviour
         public Action action;
         public int priority;
         public string description;
-        public int order;
     }
 
     private readonly List<CleanupEntry> _cleanupActions = new List<CleanupEntry>();
-    private int _registrationCount;
 
     public bool IsQuitting { get; private set; }
 
@@ -98,8 +97,7 @@ public class ApplicationQuitManager : MonoBehaviour
         {
             action = action,
             priority = priority,
-            description = description,
-            order = _registrationCount++
+            description = description
         });
     }
 
@@ -120,10 +118,8 @@ public class ApplicationQuitManager : MonoBehaviour
 
         Log($"应用程序退出，开始执行 {_cleanupActions.Count} 个清理操作");
 
-        List<CleanupEntry> entries = new List<CleanupEntry>(_cleanupActions);
-        entries.Sort((a, b) => a.priority != b.priority ? a.priority.CompareTo(b.priority) : a.order.CompareTo(b.order));
-
-        foreach (CleanupEntry entry in entries)
+        // OrderBy is stable: equal priorities run in registration order.
+        foreach (CleanupEntry entry in _cleanupActions.OrderBy(e => e.priority).ToList())
         {
             try
             {

@@ -33,13 +33,12 @@ public static class ConfigLoader
         {
             GameConfig config = JsonUtility.FromJson<GameConfig>(File.ReadAllText(ConfigPath));
             if (config != null) return config;
+            LogWarning("配置文件为空，使用默认配置");
         }
         catch (Exception ex)
         {
             LogWarning($"读取配置文件失败，使用默认配置: {ex.Message}");
-            return new GameConfig();
         }
-        LogWarning("配置文件为空，使用默认配置");
         return new GameConfig();
     }
 

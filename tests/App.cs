@@ -11,24 +11,25 @@ public sealed class App : IDisposable
     public string Home { get; } = Directory.CreateTempSubdirectory("companion-test-").FullName;
     public string DataDir => Path.Combine(Home, ".config", "unity3d", "DefaultCompany", "GlassesCompanion");
     public static string ProgramDir => AppContext.BaseDirectory;
-    private string program = ProgramDir;
+    /// <summary>The program folder runs start from: ProgramDir, or the copy CopyProgram made.</summary>
+    public string Program { get; private set; } = ProgramDir;
 
     /// <summary>From now on runs a copy of the program made in Home, whose files the test may change; returns its folder.</summary>
     public string CopyProgram()
     {
-        program = Path.Combine(Home, "program");
+        Program = Path.Combine(Home, "program");
         foreach (var file in Directory.GetFiles(ProgramDir, "*", SearchOption.AllDirectories))
         {
-            string to = Path.Combine(program, Path.GetRelativePath(ProgramDir, file));
+            string to = Path.Combine(Program, Path.GetRelativePath(ProgramDir, file));
             Directory.CreateDirectory(Path.GetDirectoryName(to));
             File.Copy(file, to);
         }
-        return program;
+        return Program;
     }
 
     public Result Run(string commands, string scene = null, int timeoutSeconds = 120)
     {
-        using var live = new Live(this, scene, program);
+        using var live = new Live(this, scene);
         live.Send(commands, waitForShows: false);
         return live.Quit(timeoutSeconds);
     }
@@ -46,13 +47,13 @@ sealed class Live : IDisposable
     private readonly StringBuilder output = new();
     private int shows;
 
-    public Live(App app, string scene, string program = null)
+    public Live(App app, string scene)
     {
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = app.Home,
         };
-        psi.ArgumentList.Add(Path.Combine(program ?? App.ProgramDir, "example.dll"));
+        psi.ArgumentList.Add(Path.Combine(app.Program, "example.dll"));
         if (scene != null) { psi.ArgumentList.Add("--scene"); psi.ArgumentList.Add(scene); }
         psi.Environment["HOME"] = app.Home;
         psi.Environment.Remove("XDG_CONFIG_HOME");

@@ -131,20 +131,11 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
 
+        /// <summary>An active object by name, or by a "root/child" path.</summary>
         public static GameObject Find(string name)
         {
-            string[] parts = name.Trim('/').Split('/');
-            foreach (var go in Player.objects.ToArray())
-            {
-                if (!go || go.transform.parent != null || go.name != parts[0]) continue;
-                Transform t = go.transform;
-                for (int i = 1; i < parts.Length && t != null; i++) t = t.Find(parts[i]);
-                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-            }
-            if (parts.Length == 1)
-                foreach (var go in Player.objects.ToArray())
-                    if (go && go.name == name && go.activeInHierarchy) return go;
-            return null;
+            var found = name.Contains('/') ? Player.FindAny(name) : Player.objects.FirstOrDefault(go => go && go.name == name && go.activeInHierarchy);
+            return found != null && found.activeInHierarchy ? found : null;
         }
     }
 

@@ -70,15 +70,20 @@ static quat qconj(quat q)
     return r;
 }
 
+static int is_device_open(void)
+{
+    pthread_mutex_lock(&lock);
+    int open = device_open;
+    pthread_mutex_unlock(&lock);
+    return open;
+}
+
 /* Copies a UTF-16 string into buf (bufferLen code units, terminator included). */
 static int copy_w(uint16_t *buf, int bufferLen, const char16_t *s, size_t len)
 {
     if (!buf || bufferLen < 0)
         return OKRA_ERR_INVALID_PARAM;
-    pthread_mutex_lock(&lock);
-    int open = device_open;
-    pthread_mutex_unlock(&lock);
-    if (!open)
+    if (!is_device_open())
         return OKRA_ERR_DEVICE_NOT_FOUND;
     if ((size_t)bufferLen < len + 1)
         return OKRA_ERR_BUFFER_TOO_SMALL;
@@ -137,10 +142,7 @@ EXPORT int OkraImu_GetDeviceVersionComponents(uint16_t *major, uint16_t *minor, 
 {
     if (!major || !minor || !patch)
         return OKRA_ERR_INVALID_PARAM;
-    pthread_mutex_lock(&lock);
-    int open = device_open;
-    pthread_mutex_unlock(&lock);
-    if (!open)
+    if (!is_device_open())
         return OKRA_ERR_DEVICE_NOT_FOUND;
     *major = FW_MAJOR;
     *minor = FW_MINOR;
@@ -164,10 +166,7 @@ EXPORT int OkraImu_GetCalibrationParams(float *gyro_bias, float *gyro_axis, floa
     if (!gyro_bias || !gyro_axis || !gyro_rotation || !acce_bias || !acce_axis ||
         !acce_rotation || !mag_bias || !mag_axis || !mag_rotation)
         return OKRA_ERR_INVALID_PARAM;
-    pthread_mutex_lock(&lock);
-    int open = device_open;
-    pthread_mutex_unlock(&lock);
-    if (!open)
+    if (!is_device_open())
         return OKRA_ERR_DEVICE_NOT_FOUND;
     memcpy(gyro_bias, gb, sizeof gb);
     memcpy(acce_bias, ab, sizeof ab);
