@@ -106,11 +106,12 @@ public class MainThreadDispatcher : MonoBehaviour
     {
         if (_isApplicationQuitting) return;
 
-        // Actions run while the queue lock is held, so an action that calls Enqueue re-enters the
-        // same lock on the same thread and is then dequeued in this same loop.
+        // Only the actions queued before this frame run; one that an action enqueues waits for the
+        // next Update, so a task that reschedules itself cannot keep this loop going.
         lock (_actions)
         {
-            while (_actions.Count > 0)
+            int pending = _actions.Count;
+            while (pending-- > 0)
             {
                 Action action = _actions.Dequeue();
                 try

@@ -687,8 +687,9 @@ public class OpenTrackLauncher : MonoBehaviour
 
     void OnDestroy()
     {
-        // _isCleaningUp is never set in this class, so this guard never returns.
-        if (_isCleaningUp) return;
+        // _isCleaningUp is never set in this class, so this guard never returns. A duplicate that
+        // destroyed itself in Awake owns no process and cleans up nothing.
+        if (_isCleaningUp || _instance != this) return;
 
         Log("OnDestroy被调用");
         _isApplicationQuitting = true;

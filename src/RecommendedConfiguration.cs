@@ -148,9 +148,8 @@ public class RecommendedConfiguration : MonoBehaviour
         {
             string localizedValue = LocalizationSystem.Instance.GetLocalizedValue(localizationKey);
             textComponent.text = localizedValue;
-            // This dereferences ApplicationQuitManager.Instance without a null check, unlike
-            // Awake, so the quit manager must exist whenever a label is set.
-            if (!ApplicationQuitManager.Instance.IsQuitting)
+            // As in Awake, a missing quit manager is not an error; the label is still set.
+            if (ApplicationQuitManager.Instance == null || !ApplicationQuitManager.Instance.IsQuitting)
             {
                 Debug.Log($"配置页面赋值成功 - 键：{localizationKey}，值：{localizedValue}");
             }
@@ -166,7 +165,7 @@ public class RecommendedConfiguration : MonoBehaviour
     /// </summary>
     private void SetButtonTextIfNotNull(Button button, string localizationKey)
     {
-        if (_isApplicationQuitting || ApplicationQuitManager.Instance.IsQuitting) return;
+        if (_isApplicationQuitting || (ApplicationQuitManager.Instance != null && ApplicationQuitManager.Instance.IsQuitting)) return;
         
         if (button == null)
         {
@@ -183,7 +182,7 @@ public class RecommendedConfiguration : MonoBehaviour
         {
             string localizedValue = LocalizationSystem.Instance.GetLocalizedValue(localizationKey);
             tmpText.text = localizedValue;
-            if (!ApplicationQuitManager.Instance.IsQuitting)
+            if (ApplicationQuitManager.Instance == null || !ApplicationQuitManager.Instance.IsQuitting)
             {
                 Debug.Log($"配置页面按钮赋值成功 - 键：{localizationKey}，值：{localizedValue}");
             }
@@ -192,7 +191,7 @@ public class RecommendedConfiguration : MonoBehaviour
         {
             string localizedValue = LocalizationSystem.Instance.GetLocalizedValue(localizationKey);
             uiText.text = localizedValue;
-            if (!ApplicationQuitManager.Instance.IsQuitting)
+            if (ApplicationQuitManager.Instance == null || !ApplicationQuitManager.Instance.IsQuitting)
             {
                 Debug.Log($"配置页面按钮赋值成功 - 键：{localizationKey}，值：{localizedValue}");
             }
@@ -225,7 +224,7 @@ public class RecommendedConfiguration : MonoBehaviour
     {
         // Both flags are checked: the local one set by OnQuitCleanup and the quit manager's own
         // state.
-        if (_isApplicationQuitting || ApplicationQuitManager.Instance.IsQuitting) return;
+        if (_isApplicationQuitting || (ApplicationQuitManager.Instance != null && ApplicationQuitManager.Instance.IsQuitting)) return;
         
         UpdateConfigTexts();
     }

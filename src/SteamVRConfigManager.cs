@@ -695,11 +695,11 @@ public class SteamVRConfigManager : MonoBehaviour
                     if (_isQuitting) break;
                     
                     // Only lines with escaped double backslashes count as library entries.
-                    // Splitting on quotes with empty parts removed leaves the key at [0] and the
-                    // path at [1].
+                    // Splitting on quotes and the tabs around them, with empty parts removed,
+                    // leaves the key at [0] and the path at [1].
                     if (line.Contains("\"path\"") && line.Contains("\\\\"))
                     {
-                        string[] parts = line.Split(new char[] { '"' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] parts = line.Split(new char[] { '"', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                         if (parts.Length >= 2)
                         {
                             string libraryPath = parts[1].Replace("\\\\", "\\");
@@ -777,7 +777,7 @@ public class SteamVRConfigManager : MonoBehaviour
                         
                         if (line.Contains("\"path\"") && line.Contains("\\\\"))
                         {
-                            string[] parts = line.Split(new char[] { '"' }, StringSplitOptions.RemoveEmptyEntries);
+                            string[] parts = line.Split(new char[] { '"', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                             if (parts.Length >= 2)
                             {
                                 string libraryPath = parts[1].Replace("\\\\", "\\");
@@ -1933,7 +1933,8 @@ public class SteamVRConfigManager : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (!_isQuitting)
+        // A duplicate that destroyed itself in Awake owns no SteamVR process and cleans up nothing.
+        if (!_isQuitting && _instance == this)
         {
             CleanupOnQuit();
         }

@@ -2130,7 +2130,9 @@ public class UIManager : MonoBehaviour
             return;
         }
 
-        var (ip, port) = GetIPAndPort();
+        // The typed values are checked as they are; a port that is no number reads as 0 and fails below.
+        string ip = currentIP;
+        int.TryParse(currentPort, out int port);
         Log($"通知IP和端口变化 - IP: {ip}, Port: {port}");
 
         // 验证IP和端口是否有效

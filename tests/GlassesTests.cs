@@ -63,14 +63,16 @@ public class GlassesTests
 
         public Listener()
         {
+            // The socket is read directly: UdpClient.Dispose clears its Client, which a Receive racing it would hit.
+            Socket socket = _client.Client;
             new Thread(() =>
             {
                 try
                 {
+                    var buffer = new byte[1024];
                     while (true)
                     {
-                        IPEndPoint from = null;
-                        byte[] data = _client.Receive(ref from);
+                        byte[] data = buffer[..socket.Receive(buffer)];
                         if (data.Length == 0) continue;
                         lock (Samples) Sizes.Add(data.Length);
                         lock (Samples) Samples.Add(Enumerable.Range(3, 3).Select(i => BitConverter.ToDouble(data, i * 8)).ToArray());
@@ -114,6 +116,7 @@ public class GlassesTests
         using var listener = new Listener();
         var result = app.Run(Connect + Pitch45 +
             $"type UIManager/ipInput 127.0.0.1\ntype UIManager/portInput {listener.Port}\nclick UIManager/toggleOpenTrackUDP\nwait 0.3\n" +
+            "type UIManager/portInput 4x\nhid quat Glasses 0.9659 0 0.2588 0\nwait 0.8\n" +
             "type UIManager/portInput\nshow UIManager/toggleOpenTrackUDP\nwait 0.3\n" +
             "type UIManager/ipInput 300.1.1.1\ntype UIManager/portInput 70000\nshow UIManager/ipInput/Text\nshow UIManager/portInput/Text\nhid quat Glasses 0.866 0 0.5 0\nwait 0.3", "Run");
         Thread.Sleep(200);
@@ -122,8 +125,9 @@ public class GlassesTests
         Assert.Contains("color=RGBA(1.000, 0.000, 0.000", result.Show("UIManager/portInput/Text"));
         lock (listener.Samples)
         {
-            Assert.NotEmpty(listener.Samples);
-            Assert.DoesNotContain(listener.Samples, s => Math.Abs(s[0]) > 1);
+            // A port that is no number leaves the output where it was (30 degrees of yaw); after the stop nothing is sent (60 degrees).
+            Assert.Contains(listener.Samples, s => Math.Abs(s[0] - 30) < 0.5);
+            Assert.DoesNotContain(listener.Samples, s => Math.Abs(s[0] - 60) < 1);
         }
     }
 

@@ -108,4 +108,25 @@ public class OpenTrackLauncherTests
         Assert.Contains($"{Call}IsOpenTrackRunning: False", result.Lines);
         Assert.Equal(0, result.Count("close requested"));
     }
+
+    /// <summary>In this process's engine stand-in: a second launcher, as when a scene holding one loads again.</summary>
+    [Fact]
+    public void ASecondLauncherDestroysItselfAndLeavesOpenTrackRunning()
+    {
+        var launcher = new UnityEngine.GameObject("OpenTrackLauncher").AddComponent<OpenTrackLauncher>();
+        try
+        {
+            launcher.ManualStartButton();
+            Thread.Sleep(200);
+            new UnityEngine.GameObject("OpenTrackLauncher").AddComponent<OpenTrackLauncher>();
+            UnityEngine.Player.Frame();
+            Thread.Sleep(200);
+            Assert.True(launcher.IsOpenTrackRunning());
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(launcher.gameObject);
+            UnityEngine.Player.Frame();
+        }
+    }
 }

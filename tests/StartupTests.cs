@@ -75,5 +75,15 @@ public class MainThreadDispatcherTests
         Assert.Equal(-1, ranAt);
         for (int i = 0; i < 10; i++) Player.Frame();
         Assert.InRange(ranAt, start + 0.5f, start + 0.55f);
+
+        // A task that reschedules itself runs once a frame (it stops after 100 runs, so a fault fails rather than hangs).
+        int runs = 0;
+        Action again = null;
+        again = () => { if (++runs < 100) dispatcher.Enqueue(again); };
+        dispatcher.Enqueue(again);
+        Player.Frame();
+        Assert.Equal(1, runs);
+        Player.Frame();
+        Assert.Equal(2, runs);
     }
 }

@@ -127,6 +127,23 @@ public class SteamVRTests
     }
 
     [Fact]
+    public void SteamVRInALibraryListedInLibraryFoldersIsFoundWithItsManifest()
+    {
+        using var app = new App();
+        FakeSteam.Install(app.Home, steamVR: false);
+        // Steam writes the file tab-indented, with doubled backslashes; on Linux the backslash is part of one folder name.
+        string library = Path.Combine(app.Home, @"Games\SteamLibrary");
+        Directory.CreateDirectory(Path.Combine(FakeSteam.VR(library), "drivers"));
+        File.WriteAllText(Path.Combine(library, "steamapps", "appmanifest_250820.acf"), "\"AppState\" { \"appid\" \"250820\" }\n");
+        File.WriteAllText(Path.Combine(app.Home, "Steam", "steamapps", "libraryfolders.vdf"),
+            $"\"libraryfolders\"\n{{\n\t\"1\"\n\t{{\n\t\t\"path\"\t\t\"{library.Replace(@"\", @"\\")}\"\n\t}}\n}}\n");
+        var result = app.Run("wait 0.2\ncall SteamVRConfigManager GetSteamVRPath\ncall SteamVRConfigManager IsSteamVRInstalled", "Run");
+        Assert.Contains($"GetSteamVRPath: {FakeSteam.VR(library)}\n", result.Output);
+        Assert.Contains("IsSteamVRInstalled: True\n", result.Output);
+        Assert.Contains("找到manifest文件", result.Output);
+    }
+
+    [Fact]
     public void BrokenOrMissingDriverSettingsAreRewrittenWithTheDefaults()
     {
         using var app = new App();
@@ -283,6 +300,32 @@ public class SteamVRRestartTests
         finally
         {
             if (!vrserver.HasExited) vrserver.Kill();
+        }
+    }
+
+    /// <summary>In this process's engine stand-in: a second manager, as when a scene holding one loads again.</summary>
+    [Fact]
+    public void ASecondManagerDestroysItselfAndLeavesSteamVRRunning()
+    {
+        string home = Environment.GetEnvironmentVariable("HOME"), temp = Directory.CreateTempSubdirectory("companion-test-").FullName;
+        Environment.SetEnvironmentVariable("HOME", temp);
+        string copy = Path.Combine(temp, "vrserver");
+        File.Copy("/bin/sleep", copy);
+        var manager = new GameObject("SteamVRConfigManager").AddComponent<SteamVRConfigManager>();
+        using var vrserver = Process.Start(copy, "60");
+        try
+        {
+            new GameObject("SteamVRConfigManager").AddComponent<SteamVRConfigManager>();
+            Player.Frame();
+            Assert.False(vrserver.WaitForExit(500));
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(manager.gameObject);
+            Player.Frame();
+            if (!vrserver.HasExited) vrserver.Kill();
+            Environment.SetEnvironmentVariable("HOME", home);
+            Directory.Delete(temp, true);
         }
     }
 }
