@@ -382,6 +382,11 @@ public static class HardwareComparer
                 // ParseOldCpuFormat falls through to its second pattern only if the first fails;
                 // both split off one leading digit, so "8750" yields generation 8 and model 750
                 // either way.
+                if (gen > 20)
+                {
+                    return ParseOldCpuFormat(cpuName);
+                }
+                
                 UnityEngine.Debug.Log($"[CPU解析] 方法1匹配成功: {brand}-{gen}-{model}");
                 return new CpuInfo(brand, gen, model);
             }

@@ -761,6 +761,9 @@ public class LocalizationSystem : MonoBehaviour
 
     private void OnDestroy()
     {
+        // A copy that destroyed itself in Awake loaded no language, so it saves none.
+        if (Instance != this) return;
+
         Cleanup();
 
         if (ApplicationQuitManager.Instance != null)

@@ -411,6 +411,9 @@ public class OpenTrackLauncher : MonoBehaviour
         _resourcesCleaned = false;
 
         Log("启动OpenTrack");
+        // The handle of an earlier start is released before a new process takes its place.
+        openTrackProcess?.Dispose();
+        openTrackProcess = null;
 
         // Fallback order: start with --start, then plain start plus a delayed F9, then plain
         // start. Each one only runs if the one before returned false.
@@ -681,6 +684,7 @@ public class OpenTrackLauncher : MonoBehaviour
         if (openTrackProcess != null && openTrackProcess.HasExited)
         {
             Log("OpenTrack进程已退出");
+            openTrackProcess.Dispose();
             openTrackProcess = null;
         }
     }
@@ -749,6 +753,7 @@ public class OpenTrackLauncher : MonoBehaviour
                     openTrackProcess.Kill();
                 }
                 catch { }
+                openTrackProcess.Dispose();
                 openTrackProcess = null;
             }
 

@@ -133,6 +133,7 @@ public class SteamVRConfigManager : MonoBehaviour
                 Log("开始安全清理SteamVRConfigManager资源...");
                 
                 StopSteamVRProcessesImmediately();
+                _steamVRProcess?.Dispose();
                 
                 if (LocalizationSystem.Instance != null)
                 {
@@ -377,6 +378,7 @@ public class SteamVRConfigManager : MonoBehaviour
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
+            _steamVRProcess?.Dispose();
             _steamVRProcess = Process.Start(processInfo);
             _isSteamVRRunning = true;
             
@@ -1392,10 +1394,9 @@ public class SteamVRConfigManager : MonoBehaviour
                 
                 UpdateCurrentComputerResolution();
                 configData.computerResolutionW = _currentComputerWidth;
-                // The height comes from windowY, which SaveConfig always writes as 0, so after a
-                // save and reload the computer height reads back as 0. The width comes from the
-                // live screen, not from the file.
-                configData.computerResolutionH = config.windowY;
+                // The file keeps no computer height (windowY is always written as 0), so the width
+                // and the height both come from the live screen, not from the file.
+                configData.computerResolutionH = _currentComputerHeight;
                 configData.distortionK1 = config.DistortionK1;
                 configData.distortionK2 = config.DistortionK2;
                 configData.fov = config.FOV;
@@ -1442,11 +1443,11 @@ public class SteamVRConfigManager : MonoBehaviour
                 {
                     OpenTrackConfig config = rootConfig.opentrack;
                     
-                    // This fallback path takes both computer dimensions from windowX and windowY,
-                    // unlike LoadConfig, which uses the live screen width. The height therefore
-                    // reads back as the 0 that SaveConfigToTempFile wrote.
+                    // This fallback path takes the computer width from windowX, unlike LoadConfig,
+                    // which uses the live screen width. windowY is always written as 0, so the
+                    // height comes from the screen.
                     configData.computerResolutionW = config.windowX;
-                    configData.computerResolutionH = config.windowY;
+                    configData.computerResolutionH = _currentComputerHeight;
                     configData.distortionK1 = config.DistortionK1;
                     configData.distortionK2 = config.DistortionK2;
                     configData.fov = config.FOV;

@@ -286,8 +286,8 @@ public class UIManager : MonoBehaviour
 
     #region 初始化
     /// <summary>
-    /// First instance wins. A later instance destroys its own GameObject, and it still registers
-    /// cleanup below within the same Awake.
+    /// First instance wins. A later instance destroys its own GameObject and returns; it owns
+    /// nothing, so its OnDestroy cleans nothing up.
     /// </summary>
     private void Awake()
     {
@@ -295,7 +295,9 @@ public class UIManager : MonoBehaviour
             Instance = this;
         else
         {
+            _resourcesCleaned = true;
             Destroy(gameObject);
+            return;
         }
 
         DontDestroyOnLoad(gameObject);
@@ -1155,11 +1157,12 @@ public class UIManager : MonoBehaviour
                     Log("设备可能处于静止状态，尝试调整稳定性阈值");
                     float originalThreshold = stabilityThreshold;
 
-                    stabilityThreshold = 0.1f;
                     // The buffer does not change during this wait. The retry below pushes
-                    // lastRawData as it is after the 0.5 s.
+                    // lastRawData as it is after the 0.5 s. The threshold is relaxed only after
+                    // the wait, so a disconnect that stops this coroutine cannot leave it changed.
                     yield return new WaitForSeconds(0.5f);
 
+                    stabilityThreshold = 0.1f;
                     if (IsDataStableOptimized())
                     {
                         Log("设备在放宽阈值后稳定，继续校准");
@@ -2762,11 +2765,15 @@ public class UIManager : MonoBehaviour
 
         Log("强制刷新所有文本");
 
-        // 强制刷新所有静态文本
-        UpdateStaticTexts();
-        UpdateTitleTexts();
-        UpdateDataTexts();
-        UpdateDisplaySettingsStaticTexts();
+        // 强制刷新所有静态文本; without localization these keep their scene text, and only the
+        // calibration button below gets its built-in fallback.
+        if (isLocalizationAvailable && LocalizationSystem.Instance != null)
+        {
+            UpdateStaticTexts();
+            UpdateTitleTexts();
+            UpdateDataTexts();
+            UpdateDisplaySettingsStaticTexts();
+        }
 
         // 特别强制刷新校准按钮文本
         if (StartCalibrationBtn != null && StartCalibrationBtn.gameObject.activeInHierarchy)
@@ -4814,12 +4821,15 @@ public class UIManager : MonoBehaviour
             }
             input = cleanedInput;
         }
+        // Only the field that holds this text is marked; both when they hold the same text.
+        bool isLeft = LeftLensCurvatureText != null && input == LeftLensCurvatureText.text;
+        bool isRight = RightLensCurvatureText != null && input == RightLensCurvatureText.text;
         // 使用浮点数正则表达式校验
         if (!floatRegex.IsMatch(input))
         {
             LogWarning($"曲率必须是0-1之间的数字，最多两位小数: {input}");
-            SetInputFieldErrorState(LeftLensCurvatureText, true);
-            SetInputFieldErrorState(RightLensCurvatureText, true);
+            if (isLeft) SetInputFieldErrorState(LeftLensCurvatureText, true);
+            if (isRight) SetInputFieldErrorState(RightLensCurvatureText, true);
             return;
         }
 
@@ -4831,13 +4841,13 @@ public class UIManager : MonoBehaviour
             if (curvature < 0f || curvature > 1f)
             {
                 LogWarning($"曲率超出范围 (0-1): {curvature}");
-                SetInputFieldErrorState(LeftLensCurvatureText, true);
-                SetInputFieldErrorState(RightLensCurvatureText, true);
+                if (isLeft) SetInputFieldErrorState(LeftLensCurvatureText, true);
+                if (isRight) SetInputFieldErrorState(RightLensCurvatureText, true);
                 return;
             }
 
-            SetInputFieldErrorState(LeftLensCurvatureText, false);
-            SetInputFieldErrorState(RightLensCurvatureText, false);
+            if (isLeft) SetInputFieldErrorState(LeftLensCurvatureText, false);
+            if (isRight) SetInputFieldErrorState(RightLensCurvatureText, false);
         }
     }
 
@@ -4947,7 +4957,9 @@ public class UIManager : MonoBehaviour
 
         if (_isQuitting) yield break;
 
-        minStableFrames = originalFrames;
+        // A second movement within the delay saved the already reduced count as its original, so
+        // the larger of the two is kept.
+        minStableFrames = Mathf.Max(minStableFrames, originalFrames);
         Log($"恢复稳定性要求: {minStableFrames}帧");
     }
 

@@ -163,6 +163,8 @@ namespace EvdeRoHID
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
 		private static void InitializeInPlayer()
 		{
+			// A new play session starts here; the flag of a session that quit before is cleared.
+			s_isApplicationQuitting = false;
 			if (Application.isPlaying && !s_isApplicationQuitting)
 			{
 				Log("在运行时初始化 EvdeRoHIDDevice");
