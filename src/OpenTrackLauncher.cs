@@ -691,8 +691,8 @@ public class OpenTrackLauncher : MonoBehaviour
 
     void OnDestroy()
     {
-        // _isCleaningUp is never set in this class, so this guard never returns. A duplicate that
-        // destroyed itself in Awake owns no process and cleans up nothing.
+        // _isCleaningUp is never set in this class, so only a duplicate that destroyed itself in
+        // Awake returns here: it owns no process and cleans up nothing.
         if (_isCleaningUp || _instance != this) return;
 
         Log("OnDestroy被调用");
