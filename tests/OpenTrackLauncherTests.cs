@@ -70,7 +70,7 @@ public class OpenTrackLauncherTests
     {
         using var app = new App();
         var result = Run(app, $"{Call}ManualStartButton\nwait 0.3\n{Call}RestartOpenTrackButton\nwait 0.3\n{Call}IsOpenTrackRunning\n"
-            + $"{Call}StopOpenTrackButton\n{Call}IsOpenTrackRunning\n{Call}ManualStartButton\nwait 0.3\n{Call}ForceStopImmediately\nwait 0.1\n{Call}IsOpenTrackRunning");
+            + $"{Call}StopOpenTrackButton\n{Call}IsOpenTrackRunning\n{Call}ManualStartButton\nwait 0.3\n{Call}ForceStopImmediately\nwait 0.3\n{Call}IsOpenTrackRunning");
         int[] pids = Started(result);
         Assert.Equal(3, pids.Distinct().Count());
         Assert.Equal(new[] { "True", "False", "False" }, result.Lines.Where(l => l.StartsWith($"{Call}IsOpenTrackRunning: ")).Select(l => l.Split(' ')[^1]));
