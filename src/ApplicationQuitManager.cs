@@ -37,9 +37,9 @@ public class ApplicationQuitManager : MonoBehaviour
                 _instance = FindObjectOfType<ApplicationQuitManager>();
                 if (_instance == null)
                 {
-                    GameObject handle = new GameObject("ApplicationQuitManager");
-                    _instance = handle.AddComponent<ApplicationQuitManager>();
-                    DontDestroyOnLoad(handle);
+                    GameObject host = new GameObject("ApplicationQuitManager");
+                    _instance = host.AddComponent<ApplicationQuitManager>();
+                    DontDestroyOnLoad(host);
                 }
             }
             return _instance;

@@ -168,7 +168,7 @@ public class EvdeRoDeviceManager : MonoBehaviour
         // below 1 after about 21 ticks, or 10.5 s at 0.5 s intervals.
         if (_isApplicationQuitting || devices.Count == 0) return;
 
-        EvdeRoHIDDevice newestActiveDevice = null;
+        EvdeRoHIDDevice mostActiveDevice = null;
         float highestActivityScore = 0f;
 
         // Works on a copy because device change callbacks can modify the list.
@@ -196,18 +196,18 @@ public class EvdeRoDeviceManager : MonoBehaviour
                 if (activity.activityScore > highestActivityScore)
                 {
                     highestActivityScore = activity.activityScore;
-                    newestActiveDevice = device;
+                    mostActiveDevice = device;
                 }
             }
         }
 
-        if (newestActiveDevice != null && newestActiveDevice != ActiveDevice)
+        if (mostActiveDevice != null && mostActiveDevice != ActiveDevice)
         {
             // The threshold of 1 needs one recent change to switch. Devices that are all idle
             // never take the active role away from each other.
             if (highestActivityScore > 1f)
             {
-                ActiveDevice = newestActiveDevice;
+                ActiveDevice = mostActiveDevice;
             }
         }
 

@@ -44,14 +44,14 @@ public static class HardwareComparer
                                     currentGpu.Contains("iris") || 
                                     currentGpu.Contains("vega") || 
                                     currentGpu.Contains("radeon graphics");
-            bool isDiscreteGraphics = minGpu.Contains("gtx") || 
+            bool isMinDiscreteGraphics = minGpu.Contains("gtx") || 
                                     minGpu.Contains("rtx") || 
                                     minGpu.Contains("radeon rx") || 
                                     minGpu.Contains("rx ");
                                     
             // The integrated-versus-discrete case passes whether or not the generation is 7 or
             // more; the generation only changes the log message.
-            if (isIntegratedGraphics && isDiscreteGraphics)
+            if (isIntegratedGraphics && isMinDiscreteGraphics)
             {
                 // 如果是较新的集成显卡，给个基本通过机会
                 int integratedGen = ExtractIntegratedGraphicsGeneration(currentGpu);
@@ -76,10 +76,10 @@ public static class HardwareComparer
         }
         
         // 系列等级
-        int currentSeries = GetGpuSeriesScore(current.Series);
-        int minSeries = GetGpuSeriesScore(min.Series);
+        int currentSeriesScore = GetGpuSeriesScore(current.Series);
+        int minSeriesScore = GetGpuSeriesScore(min.Series);
         
-        if (currentSeries > minSeries)
+        if (currentSeriesScore > minSeriesScore)
         {
             UnityEngine.Debug.Log("[HardwareComparer] GPU检测: 系列等级更高，通过");
             return true;
@@ -87,7 +87,7 @@ public static class HardwareComparer
         
         // Different series with equal nonzero scores, such as gtx and rx, are compared by
         // generation and model, even across vendors.
-        if (current.Series == min.Series || (currentSeries == minSeries && currentSeries > 0))
+        if (current.Series == min.Series || (currentSeriesScore == minSeriesScore && currentSeriesScore > 0))
         {
             if (current.Generation > min.Generation)
             {

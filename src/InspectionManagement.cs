@@ -110,7 +110,7 @@ public class InspectionManagement : MonoBehaviour
     // 兜底文本
     private readonly string FALLBACK_INFO_NOT_FOUND = "ui.Configuration.information_not_found";
     private readonly string FALLBACK_INSTALLED = "ui.Configuration.installed";
-    private readonly string FALLBACK_CHECKING = "ui.Configuration.checking";
+    private readonly string KEY_CHECKING = "ui.Configuration.checking";
     private readonly string FALLBACK_UNKNOWN_GPU = "未知GPU";
     private readonly string FALLBACK_64BIT = "64bit";
     private readonly string FALLBACK_VERSION = "未知版本";
@@ -331,21 +331,21 @@ private void CleanupResources()
 
         // Works with either legacy Text or TextMeshProUGUI. Any other component type is ignored
         // without a warning.
-        Text t = textComponent as Text;
-        if (t != null)
+        Text uiText = textComponent as Text;
+        if (uiText != null)
         {
-            t.color = color;
-            t.supportRichText = true;
-            t.SetAllDirty();
+            uiText.color = color;
+            uiText.supportRichText = true;
+            uiText.SetAllDirty();
             return;
         }
 
-        TextMeshProUGUI tmp = textComponent as TextMeshProUGUI;
-        if (tmp != null)
+        TextMeshProUGUI tmpText = textComponent as TextMeshProUGUI;
+        if (tmpText != null)
         {
-            tmp.color = color;
-            tmp.richText = true;
-            tmp.ForceMeshUpdate();
+            tmpText.color = color;
+            tmpText.richText = true;
+            tmpText.ForceMeshUpdate();
         }
     }
 
@@ -353,19 +353,19 @@ private void CleanupResources()
     {
         if (textComponent == null) return;
 
-        Text t = textComponent as Text;
-        if (t != null)
+        Text uiText = textComponent as Text;
+        if (uiText != null)
         {
-            t.supportRichText = true;
-            t.SetAllDirty();
+            uiText.supportRichText = true;
+            uiText.SetAllDirty();
             return;
         }
 
-        TextMeshProUGUI tmp = textComponent as TextMeshProUGUI;
-        if (tmp != null)
+        TextMeshProUGUI tmpText = textComponent as TextMeshProUGUI;
+        if (tmpText != null)
         {
-            tmp.richText = true;
-            tmp.ForceMeshUpdate();
+            tmpText.richText = true;
+            tmpText.ForceMeshUpdate();
         }
     }
 
@@ -375,21 +375,21 @@ private void CleanupResources()
 
         // A TextMeshPro label takes priority, and only the first text found under the button is
         // recoloured.
-        TextMeshProUGUI tmp = button.GetComponentInChildren<TextMeshProUGUI>();
-        if (tmp != null)
+        TextMeshProUGUI tmpText = button.GetComponentInChildren<TextMeshProUGUI>();
+        if (tmpText != null)
         {
-            tmp.color = Color.white;
-            tmp.richText = true;
-            tmp.ForceMeshUpdate();
+            tmpText.color = Color.white;
+            tmpText.richText = true;
+            tmpText.ForceMeshUpdate();
             return;
         }
 
-        Text uiT = button.GetComponentInChildren<Text>();
-        if (uiT != null)
+        Text uiText = button.GetComponentInChildren<Text>();
+        if (uiText != null)
         {
-            uiT.color = Color.white;
-            uiT.supportRichText = true;
-            uiT.SetAllDirty();
+            uiText.color = Color.white;
+            uiText.supportRichText = true;
+            uiText.SetAllDirty();
         }
     }
 
@@ -397,21 +397,21 @@ private void CleanupResources()
     {
         if (button == null) return;
 
-        TextMeshProUGUI tmp = button.GetComponentInChildren<TextMeshProUGUI>();
-        if (tmp != null)
+        TextMeshProUGUI tmpText = button.GetComponentInChildren<TextMeshProUGUI>();
+        if (tmpText != null)
         {
-            tmp.color = color;
-            tmp.richText = true;
-            tmp.ForceMeshUpdate();
+            tmpText.color = color;
+            tmpText.richText = true;
+            tmpText.ForceMeshUpdate();
             return;
         }
 
-        Text uiT = button.GetComponentInChildren<Text>();
-        if (uiT != null)
+        Text uiText = button.GetComponentInChildren<Text>();
+        if (uiText != null)
         {
-            uiT.color = color;
-            uiT.supportRichText = true;
-            uiT.SetAllDirty();
+            uiText.color = color;
+            uiText.supportRichText = true;
+            uiText.SetAllDirty();
         }
     }
     #endregion
@@ -1185,7 +1185,7 @@ private void CleanupResources()
         {
             // The "checking" label is looked up by key. The restored label is the given text, or
             // the recheck text when none is given.
-            string showText = isChecking ? GetLocalizedString(FALLBACK_CHECKING) :
+            string showText = isChecking ? GetLocalizedString(KEY_CHECKING) :
                                            (string.IsNullOrEmpty(normalText) ? GetLocalizedString(KEY_RECHECK) : normalText);
             SetTextIfNotNull(btnText, showText);
         }

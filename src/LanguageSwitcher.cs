@@ -201,7 +201,7 @@ public class LanguageSwitcher : MonoBehaviour
     [SerializeField] private TMP_Dropdown languageDropdown;
     [SerializeField] private TMP_FontAsset chineseFont;
     
-    // 添加初始化完成标志
+    // 初始化完成标志
     private bool isInitialized = false;
     
     // 用于跟踪当前下拉菜单选中的语言
@@ -210,7 +210,7 @@ public class LanguageSwitcher : MonoBehaviour
     // 防止重复处理
     private bool _isChangingLanguage = false;
     
-    // 添加对协程的引用
+    // 对协程的引用
     private Coroutine _initCoroutine;
     
     // 调试日志
@@ -287,7 +287,7 @@ public class LanguageSwitcher : MonoBehaviour
         }
     }
     
-    // 提取初始化逻辑到独立协程，更易管理和调试
+    // 初始化逻辑的独立协程
     private System.Collections.IEnumerator InitializeDropdownCoroutine()
     {
         if (ApplicationQuitManager.Instance.IsQuitting)
@@ -295,7 +295,7 @@ public class LanguageSwitcher : MonoBehaviour
             yield break;
         }
         
-        // 等待LocalizationSystem初始化完成，添加超时机制
+        // 等待LocalizationSystem初始化完成，带超时机制
         float waitStartTime = Time.time;
         // The wait polls once per frame and gives up after 5 seconds of Time.time. If it times
         // out, the dropdown stays empty, no listeners are attached and isInitialized stays false.
@@ -452,10 +452,10 @@ public class LanguageSwitcher : MonoBehaviour
     private void ForceRefreshDropdownDisplay()
     {
         // 临时切换到另一个选项然后再切换回去，强制更新显示
-        int tempIndex = currentSelectedIndex;
+        int originalIndex = currentSelectedIndex;
         
         // 选择一个不同的索引（循环切换）
-        if (tempIndex == 0 && languageDropdown.options.Count > 1)
+        if (originalIndex == 0 && languageDropdown.options.Count > 1)
         {
             // The value is set without notification, so the refresh never reaches
             // OnLanguageChanged and loads no other language.
@@ -463,14 +463,14 @@ public class LanguageSwitcher : MonoBehaviour
             // Assigning a different index and then the original one forces the dropdown to redraw
             // its caption; with one option only the else branch runs, and with zero options
             // nothing is reassigned.
-            languageDropdown.SetValueWithoutNotify(tempIndex);
+            languageDropdown.SetValueWithoutNotify(originalIndex);
         }
         else if (languageDropdown.options.Count > 0)
         {
-            // With tempIndex 2, the value goes 2 -> 0 -> 2; with tempIndex 0 and a single option
-            // it goes 0 -> 0, which may not redraw, so the caption is set by hand below.
+            // With originalIndex 2, the value goes 2 -> 0 -> 2; with originalIndex 0 and a single
+            // option it goes 0 -> 0, which may not redraw, so the caption is set by hand below.
             languageDropdown.SetValueWithoutNotify(0);
-            languageDropdown.SetValueWithoutNotify(tempIndex);
+            languageDropdown.SetValueWithoutNotify(originalIndex);
         }
         
         // 确保显示文本是当前语言
@@ -516,7 +516,7 @@ public class LanguageSwitcher : MonoBehaviour
         }
     }
     
-    // 添加资源清理方法
+    // 资源清理方法
     private void Cleanup()
     {
         Log("执行清理操作");

@@ -29,9 +29,9 @@ public class MainThreadDispatcher : MonoBehaviour
                 _instance = FindObjectOfType<MainThreadDispatcher>();
                 if (_instance == null && !s_isApplicationQuitting)
                 {
-                    GameObject handle = new GameObject("MainThreadDispatcher");
-                    _instance = handle.AddComponent<MainThreadDispatcher>();
-                    DontDestroyOnLoad(handle);
+                    GameObject host = new GameObject("MainThreadDispatcher");
+                    _instance = host.AddComponent<MainThreadDispatcher>();
+                    DontDestroyOnLoad(host);
                 }
             }
             return _instance;

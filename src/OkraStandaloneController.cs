@@ -155,7 +155,7 @@ public class OkraStandaloneController : MonoBehaviour
             Debug.Log($"帧 {_frameCount}: X={euler.x:F1}°, Y={euler.y:F1}°, Z={euler.z:F1}°");
         }
 
-        // ✅ 更新目标Transform（在Update结束前设置）
+        // 更新目标Transform（在Update结束前设置）
         if (ret == OkraResult.OK && target != null)
         {
             // On a non-OK result the target keeps its last rotation rather than snapping to

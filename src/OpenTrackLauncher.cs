@@ -364,7 +364,7 @@ public class OpenTrackLauncher : MonoBehaviour
                     {
                         try
                         {
-                            if (!process.HasExited && !process.HasExited)
+                            if (!process.HasExited)
                             {
                                 Log($"强制终止进程(通过exe名): {process.Id} ({process.ProcessName})");
                                 process.Kill();

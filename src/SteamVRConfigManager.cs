@@ -705,11 +705,11 @@ public class SteamVRConfigManager : MonoBehaviour
                         if (parts.Length >= 2)
                         {
                             string libraryPath = parts[1].Replace("\\\\", "\\");
-                            string steamVRPath = Path.Combine(libraryPath, "steamapps", "common", "SteamVR");
-                            if (Directory.Exists(steamVRPath))
+                            string librarySteamVRPath = Path.Combine(libraryPath, "steamapps", "common", "SteamVR");
+                            if (Directory.Exists(librarySteamVRPath))
                             {
                                 Log($"在Steam库 {libraryPath} 中找到SteamVR");
-                                return steamVRPath;
+                                return librarySteamVRPath;
                             }
                         }
                     }
@@ -916,13 +916,13 @@ public class SteamVRConfigManager : MonoBehaviour
         {
             if (_isQuitting) return null;
             
-            string userDataPath = Path.Combine(
+            string steamConfigFilePath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Steam", "config", "config.vdf");
 
-            if (File.Exists(userDataPath))
+            if (File.Exists(steamConfigFilePath))
             {
-                string steamPath = ExtractSteamPathFromConfigFile(userDataPath);
+                string steamPath = ExtractSteamPathFromConfigFile(steamConfigFilePath);
                 if (!string.IsNullOrEmpty(steamPath))
                 {
                     return steamPath;

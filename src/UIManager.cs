@@ -179,7 +179,7 @@ public class UIManager : MonoBehaviour
     [SerializeField] private int minStableFrames = 8; 
     /// <summary>
     /// Base value that the per-axis variance limits scale from: x 10 and x 100. See
-    /// CalculateStabilityOptimized.
+    /// CalculateStability.
     /// </summary>
     [SerializeField] private float stabilityThreshold = 0.05f;
 
@@ -415,11 +415,11 @@ public class UIManager : MonoBehaviour
         else
         {
             // 读取首次启动记录（0=未启动过，1=已启动过）
-            int isFirstLaunch = PlayerPrefs.GetInt("IsFirstLaunch", 0);
+            int hasLaunchedBefore = PlayerPrefs.GetInt("IsFirstLaunch", 0);
 
             // The "IsFirstLaunch" preference starts at 0 and is set to 1 the first time. Only the
             // first run ever shows the tutorial; deleting the key shows it again.
-            if (isFirstLaunch == 0)
+            if (hasLaunchedBefore == 0)
             {
                 // 首次启动：显示StepObject，隐藏homeObject
                 StepObject.SetActive(true);
@@ -1125,8 +1125,8 @@ public class UIManager : MonoBehaviour
                 }
             }
 
-            // 优化的数据稳定性检查
-            if (IsDataStableOptimized())
+            // 数据稳定性检查
+            if (IsDataStable())
             {
                 stableFrameCount++;
                 lastStableTime = Time.time;
@@ -1163,7 +1163,7 @@ public class UIManager : MonoBehaviour
                     yield return new WaitForSeconds(0.5f);
 
                     stabilityThreshold = 0.1f;
-                    if (IsDataStableOptimized())
+                    if (IsDataStable())
                     {
                         Log("设备在放宽阈值后稳定，继续校准");
                         // The retried frame counts as the first stable one, so minStableFrames - 1
@@ -1188,8 +1188,8 @@ public class UIManager : MonoBehaviour
         Log($"设备已达到稳定，共耗时: {Time.time - startTime:F1}秒，重置次数: {stabilityResetCount}");
     }
 
-    // 优化的稳定性检查（结合方差和均值）
-    private bool IsDataStableOptimized()
+    // 稳定性检查（结合方差和均值）
+    private bool IsDataStable()
     {
         if (lastRawData == Vector3.zero)
             return false;
@@ -1201,11 +1201,11 @@ public class UIManager : MonoBehaviour
         bufferIndex = (bufferIndex + 1) % minStableFrames;
 
         // 计算稳定性指标
-        return CalculateStabilityOptimized();
+        return CalculateStability();
     }
 
-    // 计算数据稳定性（优化版）
-    private bool CalculateStabilityOptimized()
+    // 计算数据稳定性
+    private bool CalculateStability()
     {
         // With fewer than two frames there is no spread to measure, so every sample counts as
         // stable.
@@ -1485,12 +1485,12 @@ public class UIManager : MonoBehaviour
             LogError("SteamVRConfigManager 实例仍然为空");
 
             
-            SteamVRConfigManager tempInstance = FindObjectOfType<SteamVRConfigManager>();
-            if (tempInstance != null)
+            SteamVRConfigManager foundConfigManager = FindObjectOfType<SteamVRConfigManager>();
+            if (foundConfigManager != null)
             {
                 Log("通过FindObjectOfType找到了SteamVRConfigManager");
-                tempInstance.OnConfigDataUpdated -= UpdateDisplaySettingsUI;
-                tempInstance.OnConfigDataUpdated += UpdateDisplaySettingsUI;
+                foundConfigManager.OnConfigDataUpdated -= UpdateDisplaySettingsUI;
+                foundConfigManager.OnConfigDataUpdated += UpdateDisplaySettingsUI;
             }
             else
             {
@@ -1777,7 +1777,7 @@ public class UIManager : MonoBehaviour
 
         if(toggleOpenTrackUDPRestoreDefaults != null)
         {
-            toggleOpenTrackUDPRestoreDefaults.onClick.AddListener(toggleOpenTrackUDPRestoreDefaultsPHandler);
+            toggleOpenTrackUDPRestoreDefaults.onClick.AddListener(OnToggleOpenTrackUDPRestoreDefaultsHandler);
             Log("IP和端口恢复默认按钮监听器已添加");
         }
         // 校准按钮
@@ -1861,7 +1861,7 @@ public class UIManager : MonoBehaviour
 
         Log("基础设置按钮被点击");
         // 设备未连接时，显示提示框并阻止界面跳转
-        if (!(currentConnectState == ConnectState.Connected))
+        if (currentConnectState != ConnectState.Connected)
         {
             ShowNotConnectedDialog();
             return; // 直接返回，不切换界面
@@ -2157,8 +2157,7 @@ public class UIManager : MonoBehaviour
         }
 
         // 检查IP和端口连接是否可达
-        bool canConnect = CanConnectToIP(ip, port);
-        if (!canConnect)
+        if (!CanConnectToIP(ip, port))
         {
             LogError($"无法连接到目标IP: {ip}:{port}，不重启UDP");
             ShowIPPortError($"无法连接到目标地址: {ip}:{port}");
@@ -2364,7 +2363,7 @@ public class UIManager : MonoBehaviour
     /// schedule its own restart before the explicit NotifyIPPortChanged below. ipInput and
     /// portInput are used without null checks here.
     /// </summary>
-    private void toggleOpenTrackUDPRestoreDefaultsPHandler()
+    private void OnToggleOpenTrackUDPRestoreDefaultsHandler()
     {
         if (_isQuitting) return;
 

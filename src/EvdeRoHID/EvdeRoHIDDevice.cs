@@ -10,7 +10,7 @@ using UnityEngine.InputSystem.Controls;
 
 namespace EvdeRoHID
 {
-	// 添加事件数据结构
+	// 事件数据结构
 	[StructLayout(LayoutKind.Explicit, Pack = 1)]
 	public struct EvdeRoEMPLState : IInputStateTypeInfo
 	{
@@ -69,7 +69,7 @@ namespace EvdeRoHID
 	[InputControlLayout(stateType = typeof(EvdeRoEMPLState), displayName = "EvdeRo HID Device")]
 	public class EvdeRoHIDDevice : InputDevice
 	{
-		// 添加应用程序退出标志
+		// 应用程序退出标志
 		private static bool s_isApplicationQuitting = false;
 
 		// 日志辅助方法
@@ -110,7 +110,7 @@ namespace EvdeRoHID
 				Log("开始注册 EvdeRoHIDDevice 布局");
 				RegisterHIDLayout();
 			}
-			// 不再支持编辑模式注册
+			// 不支持编辑模式注册
 		}
 
 		/// <summary>
@@ -128,27 +128,27 @@ namespace EvdeRoHID
 			try
 			{
 				// 注册支持的设备：EvdeRo2 和 Legion Glass2
-				var matcher1 = new InputDeviceMatcher()
-					.WithInterface("HID", true) // 添加大小写不敏感的参数
+				var evdeRo2Matcher = new InputDeviceMatcher()
+					.WithInterface("HID", true) // 大小写不敏感的参数
 					.WithCapability("vendorId", 0x0483) // EvdeRo2 的 vendorId
 					.WithCapability("productId", 0x5743); // EvdeRo2 的 productId
 
 				// A null name lets the Input System derive the layout name from the type.
 				InputSystem.RegisterLayout<EvdeRoHIDDevice>(
 					name: null, // 让系统自动生成名称
-					matches: matcher1);
+					matches: evdeRo2Matcher);
 
 				Log("EvdeRo2 设备布局注册成功 (vendorId: 0x0483, productId: 0x5743)");
 
 				// 注册保留的设备类型
-				var matcher2 = new InputDeviceMatcher()
-					.WithInterface("HID", true) // 添加大小写不敏感的参数
+				var legionGlass2Matcher = new InputDeviceMatcher()
+					.WithInterface("HID", true) // 大小写不敏感的参数
 					.WithCapability("vendorId", 6127) // 支持的 vendorId
 					.WithCapability("productId", 47126); // 支持的 productId
 
 				InputSystem.RegisterLayout<EvdeRoHIDDevice>(
 					name: null, // 让系统自动生成名称
-					matches: matcher2);
+					matches: legionGlass2Matcher);
 
 				Log("Legion Glass2 设备布局注册成功 (vendorId: 6127, productId: 47126)");
 			}
@@ -159,7 +159,7 @@ namespace EvdeRoHID
 		}
 
 
-		// 添加运行时初始化
+		// 运行时初始化
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
 		private static void InitializeInPlayer()
 		{
