@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
-/// <summary>Issue 4: glasses connection, orientation display, OpenTrack UDP forwarding, calibration.</summary>
+/// <summary>Glasses connection, orientation display, OpenTrack UDP forwarding, calibration.</summary>
 public class GlassesTests
 {
     private const string Connect = "hid add 1155 22339 Glasses\nwait 1.2\n";

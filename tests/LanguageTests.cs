@@ -1,7 +1,7 @@
 using System.Text;
 using Xunit;
 
-/// <summary>Issue 3: the language files, the switcher and every localized screen.</summary>
+/// <summary>The language files, the switcher and every localized screen.</summary>
 public class LanguageTests
 {
     // One text of each localized script: UIManager, GuideContainer, RecommendedConfiguration,

@@ -1,6 +1,6 @@
 using Xunit;
 
-/// <summary>Issue 7: the Okra IMU device info and the standalone orientation controller ("Okra" scene).</summary>
+/// <summary>The Okra IMU device info and the standalone orientation controller ("Okra" scene).</summary>
 public class OkraTests
 {
     private const string Target = "OkraStandaloneController/target";

@@ -9,7 +9,7 @@ using Xunit;
 [CollectionDefinition("opentrack", DisableParallelization = true)]
 public class OpenTrackCollection { }
 
-/// <summary>Issue 6: the Run scene's OpenTrackLauncher starts, toggles, stops and restarts the bundled OpenTrack.</summary>
+/// <summary>The Run scene's OpenTrackLauncher starts, toggles, stops and restarts the bundled OpenTrack.</summary>
 [Collection("opentrack")]
 public class OpenTrackLauncherTests
 {

@@ -1,7 +1,7 @@
 using UnityEngine;
 using Xunit;
 
-/// <summary>Issue 2: the startup port screen, quitting, and the main-thread dispatcher.</summary>
+/// <summary>The startup port screen, quitting, and the main-thread dispatcher.</summary>
 public class StartupTests
 {
     [Fact]

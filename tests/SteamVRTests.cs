@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Issue 5: SteamVR display settings, the OpenTrack driver install, the environment check.</summary>
+/// <summary>SteamVR display settings, the OpenTrack driver install, the environment check.</summary>
 public class SteamVRTests
 {
     private const string Red = "RGBA(1.000, 0.000, 0.000, 1.000)", Black = "RGBA(0.000, 0.000, 0.000, 1.000)";
